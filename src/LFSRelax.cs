@@ -1604,7 +1604,7 @@ namespace LFSRelax {
 									}
 
 									if (currInfoPlayer != null) {
-										if (currInfoPlayer.PLID == currPLID ) {
+										if (currInfoPlayer.PLID == currPLID && EnableVirtualSpeedo) {
 
 											buttVirtualSpeedo.buttonText = currInfoPlayer.getSpeed(isMph, convertSpeed).ToString("F0");
 											switch (currInfoPlayer.CName) {
