@@ -29,6 +29,8 @@ namespace LFSRelax.Tests {
 				Assert.True(run.WaitForOutput("LFSRelax is running..."), run.Output);
 				run.Play("RST RaceLaps=3 NumNodes=300");
 				Assert.True(run.WaitForOutput("Race STart"), run.Output);
+				run.Lfs.Dispose();
+				Assert.True(run.WaitForOutput("LFS closed the connection"), run.Output);
 			}
 			using (Run run = new Run()) {
 				run.StartProgram("LFSRelax.exe a b c");
@@ -240,6 +242,12 @@ namespace LFSRelax.Tests {
 				run.Play("TS clid=2 name=\"Rival Racer\" talking=0", "TS clid=3 name=Third talking=0");
 				run.Sent("BFN", "ClickID=" + ClickID(rival) + " ");
 				Assert.Equal(0, Count(run, "BTN", "Text=\"driver\""));
+			}
+			using (Run run = new Run("EnableTSView = true")) {
+				run.Start();
+				Assert.True(run.WaitForOutput("TSView: no TeamSpeak 3 client query at 127.0.0.1:25639"), run.Output);
+				run.Play("TINY SubT=0");
+				run.Sent("TINY", "ReqI=0", "SubT=0");
 			}
 		}
 
