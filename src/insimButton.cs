@@ -10,7 +10,6 @@ namespace ISMB {
 		static List<insimButton> buttons = new List<insimButton>();
 		static Timer timer = new Timer(tick, null, 250, 250);
 
-		string name;
 		InSim.Connect connection;
 		int UCID;
 		int BStyle;
@@ -30,7 +29,6 @@ namespace ISMB {
 
 		public insimButton(string name, InSim.Connect connection, string coord, int UCID, int BStyle, string caption, string text)
 			: this(connection, coordPart(coord, 0), coordPart(coord, 1), coordPart(coord, 2), coordPart(coord, 3), UCID, BStyle, caption, text) {
-			this.name = name;
 		}
 
 		public insimButton(InSim.Connect connection, int L, int T, int W, int H, int UCID, int BStyle, string caption, string text) {

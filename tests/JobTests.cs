@@ -260,11 +260,7 @@ namespace LFSRelax.Tests {
 				run.Sent("BTN", "Text=\"Split1:\"");
 				int shown = Count(run, "BTN", "Text=\"Split1:\"");
 				run.Play("BFN SubT=3 UCID=0");
-				Stopwatch watch = Stopwatch.StartNew();
-				while (Count(run, "BTN", "Text=\"Split1:\"") == shown && watch.ElapsedMilliseconds < 8000) {
-					Thread.Sleep(20);
-				}
-				Assert.True(Count(run, "BTN", "Text=\"Split1:\"") > shown);
+				Assert.True(Run.Until(() => Count(run, "BTN", "Text=\"Split1:\"") > shown, 8000));
 			}
 		}
 

@@ -74,8 +74,13 @@ namespace LFSRelax.Tests {
 		}
 
 		public bool WaitForOutput(string text, int timeoutMs = 10000) {
+			return Until(() => Output.Contains(text), timeoutMs);
+		}
+
+		/// Whether the condition comes true within the time.
+		public static bool Until(Func<bool> condition, int timeoutMs) {
 			Stopwatch watch = Stopwatch.StartNew();
-			while (!Output.Contains(text)) {
+			while (!condition()) {
 				if (watch.ElapsedMilliseconds > timeoutMs) {
 					return false;
 				}
@@ -92,15 +97,17 @@ namespace LFSRelax.Tests {
 
 		/// The first packet LFSRelax sent that contains every one of these parts; fails after a few seconds.
 		public string Sent(params string[] parts) {
-			string line = Lfs.WaitFor(l => Array.TrueForAll(parts, l.Contains), 8000);
-			Assert.True(line != null, "LFSRelax sent no packet with " + string.Join(" ", parts) + "; it sent:\n" + string.Join("\n", Lfs.Received()));
-			return line;
+			return SentWhere(l => Array.TrueForAll(parts, l.Contains), "with " + string.Join(" ", parts));
 		}
 
 		/// The first packet LFSRelax sent that matches this pattern; fails after a few seconds.
 		public string SentMatching(string pattern) {
-			string line = Lfs.WaitFor(l => Regex.IsMatch(l, pattern), 8000);
-			Assert.True(line != null, "LFSRelax sent no packet matching " + pattern + "; it sent:\n" + string.Join("\n", Lfs.Received()));
+			return SentWhere(l => Regex.IsMatch(l, pattern), "matching " + pattern);
+		}
+
+		string SentWhere(Func<string, bool> match, string what) {
+			string line = Lfs.WaitFor(match, 8000);
+			Assert.True(line != null, "LFSRelax sent no packet " + what + "; it sent:\n" + string.Join("\n", Lfs.Received()));
 			return line;
 		}
 
@@ -135,14 +142,7 @@ namespace LFSRelax.Tests {
 		}
 
 		public bool WaitForSound(Func<string, bool> match, int timeoutMs = 8000) {
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!Array.Exists(SoundsPlayed, n => match(n))) {
-				if (watch.ElapsedMilliseconds > timeoutMs) {
-					return false;
-				}
-				Thread.Sleep(20);
-			}
-			return true;
+			return Until(() => Array.Exists(SoundsPlayed, n => match(n)), timeoutMs);
 		}
 
 		public static int FreePort() {
