@@ -1293,7 +1293,7 @@ namespace LFSRelax {
 														int CARspeedC = (int)(tmpCar.speed / 327.68 * 3.600);
 
 														double heading = (double)(tmpCar.heading * 360 / 65536);
-														int angleDiff = (int)(angle_Deg - heading);
+														int angleDiff = (int)(180 - Math.Abs(Math.Abs(angle_Deg - heading) - 180));
 														int speedDiff = speedC - CARspeedC;
 														string thisGlyph = "";
 														string currentColor = InSim.CodePage.WHITE;

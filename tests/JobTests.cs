@@ -80,12 +80,16 @@ namespace LFSRelax.Tests {
 				run.WatchSounds("left", "left2", "clearleft", "clear");
 				run.Start();
 				run.DriverInGame();
+				// Alongside but heading the other way: no call (the spotter's first word is "clear"); heading 357 and 3 degrees: a call
 				run.Play("NCN UCID=1 UName=rival PName=Rival Flags=1", "NPL PLID=2 UCID=1 CName=XRT",
-					"MCI PLID=1 X=65536000 Y=65536000 Speed=4000 | PLID=2 X=65404928 Y=65536000 Speed=4000");
+					"MCI PLID=1 X=65536000 Y=65536000 Speed=4000 | PLID=2 X=65404928 Y=65536000 Speed=4000 Heading=32768",
+					"wait 1000", "TINY SubT=0");
+				run.Sent("TINY", "ReqI=0", "SubT=0");
+				Assert.Equal(new[] { "clear" }, run.SoundsPlayed);
+				run.Play("MCI PLID=1 X=65536000 Y=65536000 Speed=4000 Heading=65000 | PLID=2 X=65404928 Y=65536000 Speed=4000 Heading=500");
 				Assert.True(run.WaitForSound(n => n.StartsWith("left")), string.Join(",", run.SoundsPlayed));
 				run.Play("MCI PLID=1 X=65536000 Y=65536000 Speed=4000 | PLID=2 X=0 Y=0 Speed=4000");
 				Assert.True(run.WaitForSound(n => n == "clearleft"), string.Join(",", run.SoundsPlayed));
-				Assert.DoesNotContain("clear", run.SoundsPlayed);
 			}
 		}
 
