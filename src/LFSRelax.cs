@@ -1126,7 +1126,7 @@ namespace LFSRelax {
 
 								currentTrackName = STAdecodedPacket.ShortTrackName;
 
-								currentDistTrack = double.Parse(wr.lenTrack(currentTrackName).ToString());
+								currentDistTrack = wr.lenTrack(currentTrackName);
 
 								if (currPLID != STAdecodedPacket.ViewPlayer) {
 									currPLID = STAdecodedPacket.ViewPlayer;
@@ -1292,7 +1292,7 @@ namespace LFSRelax {
 
 														int CARspeedC = (int)(tmpCar.speed / 327.68 * 3.600);
 
-														double heading = (double)(tmpCar.heading * 360 / 65536);
+														double heading = tmpCar.heading * 360 / 65536;
 														int angleDiff = (int)(180 - Math.Abs(Math.Abs(angle_Deg - heading) - 180));
 														int speedDiff = speedC - CARspeedC;
 														string thisGlyph = "";
@@ -1478,7 +1478,7 @@ namespace LFSRelax {
 									// To know which one is around the actual player.
 									currInfoPlayer = listOfPlayers.getPlayerByPLID(MCIdecodedPacket.compCar[i].PLID);
 									if (viewedPlayer != null && currInfoPlayer != null && MCIdecodedPacket.compCar[i].node!=65535) {
-										String currentDisplayDistKm = String.Format(AccelerationSpeedUnit, (double)(currInfoPlayer.totDistMeter/1000.0));
+										String currentDisplayDistKm = String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter/1000.0);
 										double AccelerationLocalStartSpeed = 0;
 										double AccelerationLocalEndSpeed = 0;
 										if (!isMph) {
@@ -1492,9 +1492,9 @@ namespace LFSRelax {
 										currInfoPlayer.UpdateState(convertX, convertY, convertZ, convertSpeed, convertHeading, convertDirection, convertAngVel, MCIdecodedPacket.compCar[i].node, MCIdecodedPacket.compCar[i].Position, MCIdecodedPacket.compCar[i].lap, AccelerationLocalStartSpeed, AccelerationLocalEndSpeed);
 
 										if (currInfoPlayer.PLID == currPLID && EnableGameStat && EnableDistKm) {
-											if (currentDisplayDistKm != String.Format(AccelerationSpeedUnit, (double)(currInfoPlayer.totDistMeter/1000.0)) || forceRefreshDistKm ) {
+											if (currentDisplayDistKm != String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter/1000.0) || forceRefreshDistKm ) {
 												// Update only when the value is changed
-												buttDistKm.buttonText = String.Format(AccelerationSpeedUnit, (double)(currInfoPlayer.totDistMeter*ConvertMphToKmh/1000.0));
+												buttDistKm.buttonText = String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter*ConvertMphToKmh/1000.0);
 												buttDistKm.updateText();
 												forceRefreshDistKm = false;
 											}
