@@ -667,7 +667,6 @@ namespace LFSRelax {
 
 				int i;
 				int angle;
-				int direction;
 				string currGlyph = "C";
 				string oldGlyph = "";
 
@@ -1257,9 +1256,8 @@ namespace LFSRelax {
 											oldHitY = MCIdecodedPacket.compCar[i].y;
 											oldHitZ = MCIdecodedPacket.compCar[i].z;
 											angle = MCIdecodedPacket.compCar[i].heading;
-											direction = MCIdecodedPacket.compCar[i].direction;
 
-											angle_Rad = (6.2831853071796 - angle * 2.0 * Math.PI / 65536.0);
+											angle_Rad = (2 * Math.PI - angle * 2.0 * Math.PI / 65536.0);
 											angle_Deg = angle * 360.0 / 65536.0;
 
 											CARcodir = (long)(Math.Cos(angle_Rad) * 65536);
