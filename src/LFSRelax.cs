@@ -866,9 +866,9 @@ namespace LFSRelax {
 								dtNextMsgToLFS = DateTime.Now.AddMilliseconds(1000);
 
 								if(EnableAutoMessage && RSTdecodedPacket.ReqI == 0) {
-									foreach(string dayNightweatherLine in raceStartLines)
+									foreach(string messageLine in raceStartLines)
 									{
-										currentMessage = dayNightweatherLine;
+										currentMessage = messageLine;
 										pushMsg(GlobalOptionsReplace(currentMessage));
 									}
 								}
@@ -903,11 +903,11 @@ namespace LFSRelax {
 								// announce arriving
 								if (EnableAutoMessage && NCNdecodedPacket.ReqI == 0)
 								{
-									string[] dayNightweatherLines = OnNewPlayerConnect.Split(':');
+									string[] messageLines = OnNewPlayerConnect.Split(':');
 									dtNextMsgToLFS = DateTime.Now.AddMilliseconds(1000);
-									foreach(string dayNightweatherLine in dayNightweatherLines)
+									foreach(string messageLine in messageLines)
 									{
-										currentMessage = dayNightweatherLine;
+										currentMessage = messageLine;
 										currentMessage = currentMessage.Replace("{Nickname}", NCNdecodedPacket.nickName);
 										currentMessage = currentMessage.Replace("{Username}", NCNdecodedPacket.userName);
 										currentMessage = currentMessage.Replace("{Car}", defaultCar);
@@ -1088,11 +1088,11 @@ namespace LFSRelax {
 								if (flagRaceIsInProgress) {
 									if (EnableAutoMessage)
 									{
-										string[] dayNightweatherLines = OnRaceEnd.Split(':');
+										string[] messageLines = OnRaceEnd.Split(':');
 										dtNextMsgToLFS = DateTime.Now.AddMilliseconds(1000);
-										foreach (string dayNightweatherLine in dayNightweatherLines)
+										foreach (string messageLine in messageLines)
 										{
-											currentMessage = dayNightweatherLine;
+											currentMessage = messageLine;
 											pushMsg(GlobalOptionsReplace(currentMessage));
 										}
 									}
@@ -1194,11 +1194,11 @@ namespace LFSRelax {
 										}
 										catch { }
 
-										string[] dayNightweatherLines = OnNewPB.Split(':');
+										string[] messageLines = OnNewPB.Split(':');
 										dtNextMsgToLFS = DateTime.Now.AddMilliseconds(1000);
-										foreach (string dayNightweatherLine in dayNightweatherLines)
+										foreach (string messageLine in messageLines)
 										{
-											currentMessage = dayNightweatherLine;
+											currentMessage = messageLine;
 											currentMessage = currentMessage.Replace("{Username}", tmpPseudo);
 											currentMessage = currentMessage.Replace("{PBTime}", newPB);
 											pushMsg(GlobalOptionsReplace(currentMessage));
@@ -1658,11 +1658,11 @@ namespace LFSRelax {
 								if (debugmode) Console.WriteLine("ISM multiplayer notification packet");
 								if (EnableAutoMessage)
 								{
-									string[] dayNightweatherLines = OnConnectServer.Split(':');
+									string[] messageLines = OnConnectServer.Split(':');
 									dtNextMsgToLFS = DateTime.Now.AddMilliseconds(1000);
-									foreach(string dayNightweatherLine in dayNightweatherLines)
+									foreach(string messageLine in messageLines)
 									{
-										pushMsg(GlobalOptionsReplace(dayNightweatherLine));
+										pushMsg(GlobalOptionsReplace(messageLine));
 									}
 								}
 								// Remove all player
