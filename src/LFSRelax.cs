@@ -685,16 +685,16 @@ namespace LFSRelax {
 
 				infoPlayer currentLeader = null;
 
-				// Variables for Acceleration
-				string AccelerationSpeedUnit = "";
-				double ConvertMphToKmh = 0.6214;
+				// Variables for the odometer
+				string DistKmFormat = "";
+				double ConvertKmToMiles = 0.6214;
 
 				if (!isMph) {
-					AccelerationSpeedUnit = "{0:00000.0} km";
-					ConvertMphToKmh = 1;
+					DistKmFormat = "{0:00000.0} km";
+					ConvertKmToMiles = 1;
 				} else {
-					AccelerationSpeedUnit = "{0:00000.0} Miles";
-					ConvertMphToKmh = 0.6214;
+					DistKmFormat = "{0:00000.0} Miles";
+					ConvertKmToMiles = 0.6214;
 				}
 				TSView.TSView TSDisplay = null;
 				bool forceRefreshDistKm = false;
@@ -1476,7 +1476,7 @@ namespace LFSRelax {
 									// To know which one is around the actual player.
 									currInfoPlayer = listOfPlayers.getPlayerByPLID(MCIdecodedPacket.compCar[i].PLID);
 									if (viewedPlayer != null && currInfoPlayer != null && MCIdecodedPacket.compCar[i].node!=65535) {
-										String currentDisplayDistKm = String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter/1000.0);
+										String currentDisplayDistKm = String.Format(DistKmFormat, currInfoPlayer.totDistMeter/1000.0);
 										double AccelerationLocalStartSpeed = 0;
 										double AccelerationLocalEndSpeed = 0;
 										if (!isMph) {
@@ -1490,9 +1490,9 @@ namespace LFSRelax {
 										currInfoPlayer.UpdateState(convertX, convertY, convertZ, convertSpeed, convertHeading, convertDirection, convertAngVel, MCIdecodedPacket.compCar[i].node, MCIdecodedPacket.compCar[i].Position, MCIdecodedPacket.compCar[i].lap, AccelerationLocalStartSpeed, AccelerationLocalEndSpeed);
 
 										if (currInfoPlayer.PLID == currPLID && EnableGameStat && EnableDistKm) {
-											if (currentDisplayDistKm != String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter/1000.0) || forceRefreshDistKm ) {
+											if (currentDisplayDistKm != String.Format(DistKmFormat, currInfoPlayer.totDistMeter/1000.0) || forceRefreshDistKm ) {
 												// Update only when the value is changed
-												buttDistKm.buttonText = String.Format(AccelerationSpeedUnit, currInfoPlayer.totDistMeter*ConvertMphToKmh/1000.0);
+												buttDistKm.buttonText = String.Format(DistKmFormat, currInfoPlayer.totDistMeter*ConvertKmToMiles/1000.0);
 												buttDistKm.updateText();
 												forceRefreshDistKm = false;
 											}
@@ -1628,19 +1628,19 @@ namespace LFSRelax {
 										if (currInfoPlayer.PLID == currPLID && currInfoPlayer.accelerationTimeValid && currInfoPlayer.accelerationTime.TotalSeconds <= AccelerationPrivateMaxTime) {
 											currInfoPlayer.accelerationTimeValid = false;
 											string AccelerationCompleteText = AccelerationPrivateMessage;
-											string AccelerationSpeedUnit2 = "";
+											string AccelerationSpeedUnit = "";
 
 											if (!isMph) {
 												AccelerationCompleteText = AccelerationCompleteText.Replace("{AccelerationStartSpeed}", AccelerationStartSpeed.ToString("F0"));
 												AccelerationCompleteText = AccelerationCompleteText.Replace("{AccelerationEndSpeed}", AccelerationEndSpeed.ToString("F0"));
-												AccelerationSpeedUnit2 = "Km/h";
+												AccelerationSpeedUnit = "Km/h";
 											} else {
 												AccelerationCompleteText = AccelerationCompleteText.Replace("{AccelerationStartSpeed}", AccelerationStartSpeedMph.ToString("F0"));
 												AccelerationCompleteText = AccelerationCompleteText.Replace("{AccelerationEndSpeed}", AccelerationEndSpeedMph.ToString("F0"));
-												AccelerationSpeedUnit2 = "Mph";
+												AccelerationSpeedUnit = "Mph";
 											}
 
-											AccelerationCompleteText = AccelerationCompleteText.Replace("{UnitSpeed}", AccelerationSpeedUnit2);
+											AccelerationCompleteText = AccelerationCompleteText.Replace("{UnitSpeed}", AccelerationSpeedUnit);
 											AccelerationCompleteText = AccelerationCompleteText.Replace("{AccelerationTime}", currInfoPlayer.accelerationTime.TotalSeconds.ToString("F1"));
 											if (AccelerationPrivateMessage != "") {
 												buttAcc.buttonText = AccelerationCompleteText;
