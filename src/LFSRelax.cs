@@ -1468,8 +1468,8 @@ namespace LFSRelax {
 									double convertZ = MCIdecodedPacket.compCar[i].z/65536.0;
 
 									double convertSpeed = MCIdecodedPacket.compCar[i].speed/327.68*3.6;
-									double convertHeading = MCIdecodedPacket.compCar[i].direction*180/32768.0;
-									double convertDirection = MCIdecodedPacket.compCar[i].heading*180/32768.0;
+									double convertDirection = MCIdecodedPacket.compCar[i].direction*180/32768.0;
+									double convertHeading = MCIdecodedPacket.compCar[i].heading*180/32768.0;
 									double convertAngVel = MCIdecodedPacket.compCar[i].angvel*180/8192.0;
 
 									// We update all player position even if not viewed
