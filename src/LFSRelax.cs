@@ -681,7 +681,7 @@ namespace LFSRelax {
 				bool flagQualifyingSessionIsInProgress = false;
 				bool sendShiftBip = false;
 				DateTime dtNextMsgToLFS = DateTime.Now;
-				DateTime dtNow = DateTime.Now;
+				DateTime dtNextStillThere = DateTime.Now;
 
 				infoPlayer currentLeader = null;
 
@@ -1361,7 +1361,7 @@ namespace LFSRelax {
 
 											if (oldHitX != -1 && oldHitY != -1 && oldHitZ != -1) {
 												if (oldGlyph != currGlyph) {
-													dtNow = DateTime.Now.AddMilliseconds(StillThereInterval);
+													dtNextStillThere = DateTime.Now.AddMilliseconds(StillThereInterval);
 													switch (currGlyph) {
 														case "C":
 															switch (oldMessage) {
@@ -1444,11 +1444,11 @@ namespace LFSRelax {
 															SndPlayer.Play();
 															break;
 													}
-												} else if (currGlyph != "C" && DateTime.Now > dtNow) {
+												} else if (currGlyph != "C" && DateTime.Now > dtNextStillThere) {
 													rndLeft = randomFile.Next(0, 2);
 
 													strLeft = "";
-													dtNow = DateTime.Now.AddMilliseconds(StillThereInterval);
+													dtNextStillThere = DateTime.Now.AddMilliseconds(StillThereInterval);
 													SndPlayer.SoundLocation = "./sounds/stillthere" + strLeft + ".wav";
 													SndPlayer.Stop();
 													SndPlayer.Play();
