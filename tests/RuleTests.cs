@@ -6,7 +6,7 @@ using LFSStandIn;
 using Xunit;
 
 namespace LFSRelax.Tests {
-	// The rules under the jobs: times, splits and bests, fuel, distance, settings, tracks, players, PB.txt and packets.
+	// The rules under the features: times, splits and bests, fuel, distance, settings, tracks, players, PB.txt and packets.
 	public class RuleTests {
 		[Fact]
 		public void TimesConvertToAndFromLfsForm() {

@@ -6,8 +6,8 @@ using System.Threading;
 using Xunit;
 
 namespace LFSRelax.Tests {
-	// One test a job: the built LFSRelax.exe under mono, against the LFS stand-in's packets.
-	public class JobTests {
+	// One test a feature: the built LFSRelax.exe under mono, against the LFS stand-in's packets.
+	public class FeatureTests {
 		static string ClickID(string btn) {
 			return Regex.Match(btn, @"ClickID=(\d+)").Groups[1].Value;
 		}
